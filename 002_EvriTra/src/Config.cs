@@ -74,7 +74,7 @@ namespace EvriTra {
     }
     public static void EnsureGameClosed(string path = null) {
       foreach (Process p in Process.GetProcesses()) using (p) {
-        try { bool installedGame = path != null && VampirConfig.IsPath(path) ? Lifecycle.GameName(VampirConfig.Game(path), p.ProcessName) : p.ProcessName.StartsWith("Wow", StringComparison.OrdinalIgnoreCase); if (installedGame) throw new IOException("Tutup client game sebelum Apply atau Restore."); }
+        try { bool installedGame = path != null && VampirConfig.IsPath(path) ? GameLibrary.Matches(VampirConfig.Game(path), p.ProcessName) : p.ProcessName.StartsWith("Wow", StringComparison.OrdinalIgnoreCase); if (installedGame) throw new IOException("Tutup client game sebelum Apply atau Restore."); }
         catch (InvalidOperationException) { }
       }
     }

@@ -264,7 +264,7 @@ namespace EvriTra
 
         private void DetectClient()
         {
-            List<ClientIdentity> found = Lifecycle.Find(Choice("RestartGame"), clientFile);
+            List<CaptureTarget> found = Lifecycle.Find(Choice("RestartGame"), clientFile);
             Text("ClientState", found.Count == 0 ? "Client tidak sedang berjalan. Launcher dapat dibuka setelah Apply." : string.Join("\n", found.Select(x => x.ToString()).ToArray()));
             // The process list is displayed before validation, so the user can see the matching
             // processes even when validation throws.
@@ -280,7 +280,7 @@ namespace EvriTra
             // The launcher fingerprint is taken before the confirmation dialog and handed to
             // Launch after the game has closed.
             string launcherFingerprint = Lifecycle.LaunchFingerprint(launcherFile);
-            List<ClientIdentity> found = Lifecycle.Find(game, clientFile);
+            List<CaptureTarget> found = Lifecycle.Find(game, clientFile);
             Lifecycle.ValidateSelection(found);
             if (apply) Lifecycle.RequireNoOtherWow(found, game);
             Plan reviewed = apply ? Config.Preview(configPath, profile, fps, false) : null;
