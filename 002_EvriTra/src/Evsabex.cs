@@ -85,7 +85,7 @@ public static class Lifecycle
     /// </summary>
     public static void ValidateGame(string game, string exe, string config)
     {
-        if (!GameLibrary.Known.Contains(game)) throw new IOException("Game belum didukung.");
+        if (!GameLibrary.CanOptimize(game)) throw new IOException("Game belum didukung.");
         LocalFile(exe, ".exe");
         if (!GameLibrary.Matches(game, Path.GetFileNameWithoutExtension(exe))) throw new IOException("Client tidak cocok dengan game yang dipilih.");
         if (config == null) return;
