@@ -105,8 +105,8 @@ namespace EvriTra
             Click("PickLauncher", PickLauncher);
             Click("DetectClient", DetectClient);
             Click("LaunchOnly", delegate { Lifecycle.Launch(launcherFile, Lifecycle.LaunchFingerprint(launcherFile)); Status("Launcher dibuka. Selesaikan login/update/Play jika diperlukan."); });
-            Get<Button>("ApplyRestart").Click += async delegate { await Restart(true); };
-            Get<Button>("RestartOnly").Click += async delegate { await Restart(false); };
+            Get<Button>("ApplyRestart").Click += async delegate { try { await Restart(true); } catch (Exception ex) { Status(ex.Message); MessageBox.Show(Window, ex.Message, "EVSABEX", MessageBoxButton.OK, MessageBoxImage.Information); } };
+            Get<Button>("RestartOnly").Click += async delegate { try { await Restart(false); } catch (Exception ex) { Status(ex.Message); MessageBox.Show(Window, ex.Message, "EVSABEX", MessageBoxButton.OK, MessageBoxImage.Information); } };
             foreach (string name in new[] { "Game", "Profile", "Fps" })
                 Get<ComboBox>(name).SelectionChanged += delegate { if (ready) UpdateProfile(); };
             Get<CheckBox>("Consent").Checked += delegate { UpdateApply(); };
@@ -895,10 +895,10 @@ namespace EvriTra
                 if (item.Game == "VAMPIR" || item.Game == "WoW Forever")
                 {
                     // Changing RestartGame fires the handler that clears clientFile and
-                    // launcherFile once ready is true, so the index is set first and the detected
-                    // paths are assigned after it.
+                    // launcherFile once ready is true, so the index is set first, the detected
+                    // paths are assigned after it and the restart tab is refreshed with them.
                     Get<ComboBox>("RestartGame").SelectedIndex = item.Game == "WoW Forever" ? 1 : 0;
-                    clientFile = item.Client; launcherFile = item.Launcher; SaveLaunch();
+                    clientFile = item.Client; launcherFile = item.Launcher; SaveLaunch(); UpdateRestart();
                 }
                 // Without an existing config nothing is previewed or written.
                 if (item.Config == null) { Text("QuickPreview", "Config belum dibuat. Jalankan game sekali, simpan pengaturan grafis, lalu Scan again. Tool tidak membuat config tebakan."); return; }
