@@ -12,7 +12,7 @@ public class InstallerTests
     static int Run(Temp temp, string argument, out string error)
     {
         string build = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        string setup = Path.GetFullPath(Path.Combine(build, "../../../../../001_part/bin", new DirectoryInfo(build).Parent.Name, "net48/EvriTra-Setup.exe"));
+        string setup = Path.GetFullPath(Path.Combine(build, "../../../../../Setup/bin", new DirectoryInfo(build).Parent.Name, "net48/EvriTra-Setup.exe"));
         bool mono = Type.GetType("Mono.Runtime") != null;
         var info = new ProcessStartInfo(mono ? "mono" : setup, (mono ? "\"" + setup + "\" " : "") + argument) { UseShellExecute = false, RedirectStandardError = true };
         info.EnvironmentVariables["TMPDIR"] = info.EnvironmentVariables["TEMP"] = info.EnvironmentVariables["TMP"] = temp.Root;
