@@ -12,24 +12,24 @@ namespace EvriTra
             Lifecycle.LocalFile(exe,".exe");
             if(!GameLibrary.Matches(game,Path.GetFileNameWithoutExtension(exe)))throw new IOException("Client tidak cocok dengan game.");
             if(GameLibrary.CanOptimize(game))Lifecycle.ValidateGame(game,exe,null);
-            var e=new GameInstall{Game=game,Client=Path.GetFullPath(exe),Folder=Path.GetDirectoryName(Path.GetFullPath(exe)),Source="Local scan"};
+            var install=new GameInstall{Game=game,Client=Path.GetFullPath(exe),Folder=Path.GetDirectoryName(Path.GetFullPath(exe)),Source="Local scan"};
             if(game=="WoW Forever"){
                 var cfg=Path.Combine(Path.GetDirectoryName(exe),"WTF","Config.wtf");
-                if(File.Exists(cfg)){Lifecycle.ValidateGame(game,exe,cfg);e.Config=cfg;}
+                if(File.Exists(cfg)){Lifecycle.ValidateGame(game,exe,cfg);install.Config=cfg;}
             } else if(game=="AION 2"){
                 // Steam installs keep their settings under Saved_Steam rather than Saved, so the
                 // folder is chosen from whether the client path runs through steamapps\common.
                 var saved=exe.IndexOf("\\steamapps\\common\\",StringComparison.OrdinalIgnoreCase)>=0 ? "Saved_Steam" : "Saved";
                 var cfg=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AION2",saved,"Config","Windows","GameUserSettings.ini");
-                if(File.Exists(cfg)){Lifecycle.ValidateGame(game,exe,cfg);e.Config=cfg;}
+                if(File.Exists(cfg)){Lifecycle.ValidateGame(game,exe,cfg);install.Config=cfg;}
             } else if(Path.GetFileName(exe).Equals("ProjectRed-Win64-Shipping.exe",StringComparison.OrdinalIgnoreCase)||Path.GetFileName(exe).Equals("ProjectRF-Win64-Shipping.exe",StringComparison.OrdinalIgnoreCase)){
                 // Assumes the executable sits two folders below the game root (for example
                 // Root\Binaries\Win64), so the config is looked up at Root\Saved\Config\Windows.
                 var root=Directory.GetParent(Path.GetDirectoryName(exe)).Parent;
                 var cfg=Path.Combine(root.FullName,"Saved","Config","Windows","GameUserSettings.ini");
-                if(File.Exists(cfg)){Lifecycle.ValidateGame(game,exe,cfg);e.Config=cfg;}
+                if(File.Exists(cfg)){Lifecycle.ValidateGame(game,exe,cfg);install.Config=cfg;}
             }
-            return e;
+            return install;
         }
         public static List<GameInstall> Search(string game, IEnumerable<string> roots, int maxFolders){
             var result=new List<GameInstall>();
@@ -73,7 +73,7 @@ namespace EvriTra
         }
         public static List<GameInstall> Scan(string game, string selectedFolder = null){
             var steam=GameLibrary.Steam(GameLibrary.SteamRoots());
-            if(game=="All detected games"){
+            if(game==GameLibrary.All){
                 var all=GameLibrary.Known.SelectMany(g=>Scan(g,selectedFolder)).ToList();
                 // Steam installs that hold none of the found clients are added on their own, but
                 // only for a full scan without a chosen folder.

@@ -54,7 +54,7 @@ namespace EvriTra
             // being read.
             if (new FileInfo(path).Length > 25L * 1024 * 1024) throw new IOException("CSV maksimal 25 MB. Rekam satu game selama 60–90 detik.");
             string[] header;
-            int c;
+            int metricColumn;
             int appColumn;
             int pidColumn;
             int swapColumn;
@@ -76,9 +76,9 @@ namespace EvriTra
                 // metric or identity column placed first would not match.
                 header = header.Select(h => h.Trim().TrimStart('\uFEFF')).ToArray();
                 // Prefer the presented-frame cadence. CPUFrameTime is only a compatibility fallback.
-                c = Array.FindIndex(header, h => h.Equals("MsBetweenPresents", StringComparison.OrdinalIgnoreCase));
-                if (c < 0) c = Array.FindIndex(header, h => h.Equals("CPUFrameTime", StringComparison.OrdinalIgnoreCase));
-                if (c < 0) throw new IOException("CSV harus memiliki kolom MsBetweenPresents atau CPUFrameTime dari PresentMon.");
+                metricColumn = Array.FindIndex(header, h => h.Equals("MsBetweenPresents", StringComparison.OrdinalIgnoreCase));
+                if (metricColumn < 0) metricColumn = Array.FindIndex(header, h => h.Equals("CPUFrameTime", StringComparison.OrdinalIgnoreCase));
+                if (metricColumn < 0) throw new IOException("CSV harus memiliki kolom MsBetweenPresents atau CPUFrameTime dari PresentMon.");
                 appColumn = Array.FindIndex(header, h => h.Equals("Application", StringComparison.OrdinalIgnoreCase));
                 pidColumn = Array.FindIndex(header, h => h.Equals("ProcessID", StringComparison.OrdinalIgnoreCase));
                 swapColumn = Array.FindIndex(header, h => h.Equals("SwapChainAddress", StringComparison.OrdinalIgnoreCase));
@@ -112,7 +112,7 @@ namespace EvriTra
                     double v;
                     // Unparseable, non-finite and non-positive frame times count as skipped. Their
                     // stream is still recorded in streams but gets no entry in byStream.
-                    if (!double.TryParse(f[c], NumberStyles.Float, CultureInfo.InvariantCulture, out v) || double.IsNaN(v) || double.IsInfinity(v) || v <= 0) { skipped++; continue; }
+                    if (!double.TryParse(f[metricColumn], NumberStyles.Float, CultureInfo.InvariantCulture, out v) || double.IsNaN(v) || double.IsInfinity(v) || v <= 0) { skipped++; continue; }
                     values.Add(v);
                     if (!byStream.ContainsKey(stream)) byStream[stream] = new List<double>();
                     byStream[stream].Add(v);
@@ -159,7 +159,7 @@ namespace EvriTra
                     Low = 1000 / values.OrderByDescending(x => x).Take((int)Math.Ceiling(values.Count * .01)).Average(),
                     Seconds = values.Sum() / 1000,
                     Frames = values.Count,
-                    Metric = header[c],
+                    Metric = header[metricColumn],
                     App = application,
                     Skipped = skipped,
                     StreamNote = note,

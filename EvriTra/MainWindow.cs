@@ -96,7 +96,7 @@ namespace EvriTra
                     {
                         var ram = Hardware.Ram();
                         summary.Samples++;
-                        summary.RamPeak = Math.Max(summary.RamPeak, (double)ram.Load);
+                        summary.RamPeak = Math.Max(summary.RamPeak, ram.Load);
                         summary.AvailableRamMinGb = Math.Min(summary.AvailableRamMinGb, ram.Available / 1073741824.0);
                     }
                     catch { }

@@ -30,7 +30,7 @@ namespace EvriTra
                 }
                 if (args.Length == 2 && args[0] == "--scan-games")
                 {
-                    var games = EvriTra.Discovery.Scan("All detected games", null);
+                    var games = EvriTra.Discovery.Scan(GameLibrary.All, null);
                     File.WriteAllText(args[1], new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(games.Select(x => new { x.Game, x.Client, x.Folder, x.Running, x.Optimizable })));
                     return 0;
                 }

@@ -274,7 +274,7 @@ namespace EvriTra
         private async Task Restart(bool apply)
         {
             if (operation) return;
-            string game = Choice("RestartGame"), profile = Choice("Profile"), actualLaunch = null;
+            string game = Choice("RestartGame"), profile = Choice("Profile"), appliedBackup = null;
             int fps = int.Parse(Choice("Fps"));
             Lifecycle.ValidateGame(game, clientFile, apply ? configPath : null);
             // The launcher fingerprint is taken before the confirmation dialog and handed to
@@ -321,10 +321,10 @@ namespace EvriTra
                         if (MessageBox.Show(Window, "Game menyimpan nilai baru saat ditutup. Periksa perubahan terbaru:\n\n" + (latest.Length == 0 ? "Tidak ada perubahan yang diperlukan." : latest) + "\n\nLanjut Apply dan buka launcher?", "Updated preview", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
                         { Status("Dibatalkan setelah game ditutup. Config belum diubah. Gunakan Open launcher untuk membuka game kembali."); return; }
                     }
-                    // actualLaunch receives what Config.Apply returns, which the catch below
-                    // reports as the backup location. A non-null value means the config has
-                    // already been written.
-                    if (actual.Changes.Count > 0) { actualLaunch = Config.Apply(actual); ShowQuickApplied(actual, actualLaunch); Status("Config diterapkan dan backup tersimpan. Membuka launcher…"); }
+                    // appliedBackup receives the backup location Config.Apply returns, which the
+                    // catch below reports. A non-null value means the config has already been
+                    // written.
+                    if (actual.Changes.Count > 0) { appliedBackup = Config.Apply(actual); ShowQuickApplied(actual, appliedBackup); Status("Config diterapkan dan backup tersimpan. Membuka launcher…"); }
                 }
                 Lifecycle.Launch(launcherFile, launcherFingerprint);
                 Text("QuickResult", Get<TextBlock>("QuickResult").Text + "\n\nLauncher dibuka. Login/update atau Play mungkin masih diperlukan.");
@@ -332,9 +332,9 @@ namespace EvriTra
                 bool detected = false;
                 // Polls 40 times at 500 ms, so it waits for the client for up to 20 seconds.
                 for (int i = 0; i < 40 && !detected; i++) { detected = Lifecycle.Find(game, clientFile).Count > 0; if (!detected) await Task.Delay(500); }
-                Status((actualLaunch != null ? "Applied · " : "") + (detected ? "Client terdeteksi berjalan kembali. Login mungkin masih diperlukan." : "Launcher sudah dibuka; client belum terdeteksi. Selesaikan login/update atau klik Play di launcher."));
+                Status((appliedBackup != null ? "Applied · " : "") + (detected ? "Client terdeteksi berjalan kembali. Login mungkin masih diperlukan." : "Launcher sudah dibuka; client belum terdeteksi. Selesaikan login/update atau klik Play di launcher."));
             }
-            catch (Exception ex) { string due = (actualLaunch == null ? "Proses belum selesai. " : "Config sudah diterapkan; backup tersimpan di " + actualLaunch + ". ") + ex.Message; Text("QuickResult", due); Status(due); MessageBox.Show(Window, due, "EVSABEX", MessageBoxButton.OK, MessageBoxImage.Information); }
+            catch (Exception ex) { string message = (appliedBackup == null ? "Proses belum selesai. " : "Config sudah diterapkan; backup tersimpan di " + appliedBackup + ". ") + ex.Message; Text("QuickResult", message); Status(message); MessageBox.Show(Window, message, "EVSABEX", MessageBoxButton.OK, MessageBoxImage.Information); }
             finally { operation = false; Get<TabControl>("Tabs").IsEnabled = true; Get<CheckBox>("ForceClose").IsChecked = false; UpdateProfile(); RefreshBackups(); }
         }
 
@@ -724,8 +724,7 @@ namespace EvriTra
             Text("AdviceState", "Membaca GPU, dedicated memory, CPU, RAM, dan display…");
             try
             {
-                PcSnapshot snapshot = await Task.Run(Recommend.Scan);
-                advicePc = snapshot;
+                advicePc = await Task.Run(Recommend.Scan);
                 Get<ComboBox>("AdviceGpu").ItemsSource = advicePc.Gpus;
                 // A GPU is selected automatically only when there is exactly one. With several,
                 // UseRecommendation stays disabled until the user picks one.
@@ -790,7 +789,7 @@ namespace EvriTra
             // Only the Benchmark tab stays usable while recording.
             foreach (TabItem tab in tabs.Items) if (tab.Header.ToString() != "Benchmark") tab.IsEnabled = false;
             LoadSampler sampler = null;
-            string macroContext = Get<TextBox>("TestConditions").Text.Trim();
+            string conditions = Get<TextBox>("TestConditions").Text.Trim();
             try
             {
                 int duration = int.Parse(Choice("CaptureDuration"));
@@ -801,7 +800,7 @@ namespace EvriTra
                 measured.ClientPath = target.Path;
                 measured.CapturedUtc = DateTime.UtcNow;
                 measured.Load = await sampler.Finish();
-                measured.Context = macroContext.Length == 0 ? null : macroContext;
+                measured.Context = conditions.Length == 0 ? null : conditions;
                 // A manual capture must cover at least 10 seconds of frames.
                 if (measured.Seconds < 10) throw new IOException("Frame terekam kurang dari 10 detik. Pastikan game aktif selama pengujian, lalu ulangi.");
                 if (isAfter) after = measured; else before = measured;

@@ -236,7 +236,7 @@ public static class VampirConfig {
             // Edits run from the highest offset down, so replacing a value with text of another
             // length never shifts spans not yet edited. Inserting each change at index 0 leaves
             // Changes in file order.
-            if(current!=desired){var text2=desired.ToString("0.######",CultureInfo.InvariantCulture);text=text.Remove(item.Start,item.Length).Insert(item.Start,text2);result.Changes.Insert(0,new Change{Key=item.Key,Before=item.Text,After=text2,Reason=isFps?"Batas frame rate, bukan FPS yang dijanjikan.":isScale?"Kurangi resolusi internal; gambar lebih ringan tetapi kurang tajam.":"Turunkan kualitas visual untuk mengurangi beban rendering."});}
+            if(current!=desired){var replacement=desired.ToString("0.######",CultureInfo.InvariantCulture);text=text.Remove(item.Start,item.Length).Insert(item.Start,replacement);result.Changes.Insert(0,new Change{Key=item.Key,Before=item.Text,After=replacement,Reason=isFps?"Batas frame rate, bukan FPS yang dijanjikan.":isScale?"Kurangi resolusi internal; gambar lebih ringan tetapi kurang tajam.":"Turunkan kualitas visual untuk mengurangi beban rendering."});}
         }
         result.Result=result.Original.Take(start).Concat(encoding.GetBytes(text)).ToArray();return result;
     }

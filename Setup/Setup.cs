@@ -302,16 +302,16 @@ internal static class Setup {
             if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("Shortcut berupa link tidak diubah.");
             Type type = Type.GetTypeFromProgID("WScript.Shell"); shell = Activator.CreateInstance(type);
             link = type.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path });
-            Type ty = link.GetType();
-            string existingTarget = ty.InvokeMember("TargetPath", BindingFlags.GetProperty, null, link, null) as string;
+            Type linkType = link.GetType();
+            string existingTarget = linkType.InvokeMember("TargetPath", BindingFlags.GetProperty, null, link, null) as string;
             if (File.Exists(path) && !string.Equals(existingTarget, expectedTarget, StringComparison.OrdinalIgnoreCase)) {
                 if (remove) return;
                 throw new IOException("Shortcut bernama sama menunjuk aplikasi lain; tidak ditimpa.");
             }
             if (remove) { File.Delete(path); return; }
-            ty.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { expectedTarget });
-            ty.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { InstallDir });
-            ty.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
+            linkType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { expectedTarget });
+            linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { InstallDir });
+            linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
         } finally { if (link != null) Marshal.FinalReleaseComObject(link); if (shell != null) Marshal.FinalReleaseComObject(shell); }
     }
     /// <summary>
@@ -459,7 +459,7 @@ internal static class Setup {
             body.Controls.Remove(desktop); body.Controls.Remove(launch); body.Controls.Remove(recording);
             while (body.Controls.Count > 0) body.Controls[0].Dispose();
             back.Visible = page > 0 && page < 3; back.Enabled = page > 0 && !busy;
-            cancel.Enabled = !busy; cancel.Visible = !(page == 4); next.Enabled = !busy;
+            cancel.Enabled = !busy; cancel.Visible = page != 4; next.Enabled = !busy;
             next.Text = page == 4 ? T("Finish", "Selesai") : page == 2 ? (removing ? T("Uninstall", "Hapus") : T("Install", "Pasang")) : T("Next >", "Lanjut >");
             if (page == 0) {
                 heading.Text = removing ? T("Uninstall EVSABEX Game Optimizer", "Hapus EVSABEX Game Optimizer") : T("Welcome to EVSABEX Setup", "Selamat datang di EVSABEX Setup");
